@@ -29,5 +29,13 @@ namespace RALSANIX.ASTS.Client
             }
             return Utils.GetString(bytes);
         }
+
+        /// <summary>
+        /// Copies the value's string (null for a default instance) into target.
+        /// </summary>
+        public void Update(ref string target)
+        {
+            target = Get();
+        }
     }
 }

@@ -14,5 +14,11 @@ namespace RALSANIX.ASTS.Client.Native
         {
             this.buffer = buffer;
         }
+
+        protected override int Length => buffer.Length;
+
+        protected override ref byte GetDataRef(int offset) => ref buffer.Span[offset];
+
+        protected override Span<byte> GetDataSpan(int offset, int length) => buffer.Span.Slice(offset, length);
     }
 }

@@ -68,5 +68,15 @@ namespace RALSANIX.ASTS.Client.Native
         public void Reset() => offset = 0;
 
         public void Skip(int length) => offset += length;
+
+        /// <summary>
+        /// The next length bytes of the row's data; reading past the data throws.
+        /// </summary>
+        public Span<byte> Read(int length)
+        {
+            var result = data.Slice(offset, length);
+            offset += length;
+            return result;
+        }
     }
 }
