@@ -67,7 +67,7 @@ namespace RALSANIX.ASTS.Client.Tests
         }
 
         [Fact]
-        public void EmptyAndShortReplies()
+        public void EmptyShortAndBadReplies()
         {
             using (var empty = new NativeReply())
             {
@@ -78,6 +78,10 @@ namespace RALSANIX.ASTS.Client.Tests
             {
                 var parser = TableParser.Acquire(null, Quotes, "f", reply.ToNative(cut: 1));
                 Assert.Equal("Buffer overflow", Assert.Throws<InvalidOperationException>(() => parser.Load(new Recorder())).Message);
+            }
+            using (var reply = new NativeReply().Int(7).Int(1).Row(new byte[] { 3 }, "12A456"))
+            {
+                Assert.Throws<FormatException>(() => TableParser.Acquire(null, Quotes, "f", reply.ToNative()).Load(new Recorder()));
             }
         }
 
