@@ -83,12 +83,13 @@ namespace RALSANIX.ASTS.Client
         #region BinaryReader Extensions
 
         /// <summary>
-        /// Always consumes length chars from the stream, then cuts the result at the first '\0'.
+        /// Always consumes length chars, or what the stream has left, then cuts the result at the
+        /// first '\0'.
         /// </summary>
         public static string ReadFixedString(this BinaryReader reader, int length)
         {
             char[] chars = reader.ReadChars(length);
-            for (int i = 0; i < length; i++)
+            for (int i = 0; i < chars.Length; i++)
             {
                 if (chars[i] == '\0')
                 {

@@ -29,7 +29,7 @@ namespace RALSANIX.ASTS.Client.Tests
         }
 
         // laid out as MteConnCertReader reads it off Windows: two alt-names of four string pointers,
-        // four dates as seconds, three ints, the length and the data pointer a pointer past it
+        // four dates as seconds, three ints, the length and the data pointer
         private IntPtr Certificate(string owner, long validFrom, int expired, byte[] encoded)
         {
             var ptr = Alloc(MteConnCertReader.Size);
@@ -46,7 +46,7 @@ namespace RALSANIX.ASTS.Client.Tests
             Marshal.WriteInt32(ptr, tail + 12, encoded.Length);
             var data = Alloc(encoded.Length);
             Marshal.Copy(encoded, 0, data, encoded.Length);
-            Marshal.WriteIntPtr(ptr, tail + 12 + IntPtr.Size, data);
+            Marshal.WriteIntPtr(ptr, tail + 16, data);
             return ptr;
         }
 
@@ -102,6 +102,8 @@ namespace RALSANIX.ASTS.Client.Tests
                 text.Set("Привет, мир");
                 Assert.Equal("Привет, мир", text.ToString());
                 Assert.Equal(Parser.Encoding.GetBytes("Привет, мир"), text.Span.ToArray());
+                text.Set("");
+                Assert.Equal("", text.ToString());
             }
         }
     }

@@ -78,6 +78,19 @@ namespace RALSANIX.ASTS.Client.Tests
         }
 
         [Fact]
+        public void BuilderHoldsTheLengthAskedForAndNoMore()
+        {
+            using (var text = new MteString(4))
+            {
+                var builder = text.GetBuilder(5);
+                builder.Append("12345");
+                Assert.Equal("12345", text.ToString());
+                builder = text.GetBuilder(4);
+                Assert.Throws<ArgumentException>(() => builder.Append('0', 10));
+            }
+        }
+
+        [Fact]
         public void GetStringAndReset()
         {
             var fields = Input();

@@ -72,9 +72,8 @@ namespace RALSANIX.ASTS.Client.Native
             result.CertRevoked = *(int*) (p + (2 * sizeof(int)));
 
             var clen = *(int*) (p + (3 * sizeof(int)));
-            // The data pointer sits one pointer width past the length slot, not directly after it,
-            // so its slot stays pointer-aligned.
-            var datap = *(IntPtr*) (p + (3 * sizeof(int)) + IntPtr.Size);
+            // The data pointer follows the four ints, where its slot stays pointer-aligned.
+            var datap = *(IntPtr*) (p + (4 * sizeof(int)));
             // The encoded certificate is copied only when both the pointer and a positive length
             // are present; otherwise CertEncoded stays null.
             if (datap != IntPtr.Zero && clen > 0)

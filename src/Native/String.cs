@@ -50,7 +50,7 @@ namespace RALSANIX.ASTS.Client.Native
         private void EnsureCapacity(int capacity)
         {
             // The buffer only grows; smaller requests keep the existing allocation.
-            if (capacity <= bufferSize)
+            if (capacity < bufferSize)
                 return;
 
             FreeBuffer();
@@ -94,9 +94,10 @@ namespace RALSANIX.ASTS.Client.Native
         [SuppressMessage("Microsoft.Security", "CA2103: Review imperative security")]
         public unsafe void Set(in ReadOnlySpan<char> value)
         {
-            // Empty input returns without writing, so any earlier text in the buffer is kept.
+            // Empty input only terminates the buffer at its start, clearing any earlier text.
             if (value.Length == 0)
             {
+                *(byte*) buffer = 0;
                 return;
             }
 
@@ -193,6 +194,11 @@ namespace RALSANIX.ASTS.Client.Native
 
             var bytes = AppendChars(&ch, 1);
 
+            if (bytes * count > bufferSize - offset - 1)
+            {
+                throw new ArgumentException("The builder has no room for " + count + " chars", nameof(count));
+            }
+
             var dest = ptr + bytes;
 
             for (var i = 1; i < count; i++)
@@ -227,15 +233,15 @@ namespace RALSANIX.ASTS.Client.Native
         }
 
         /// <summary>
-        /// Returns bytes written; the encoder throws if the text exceeds the remaining space, and
-        /// the builder never grows.
+        /// Returns bytes written; the encoder throws if the text exceeds the remaining space, less
+        /// the byte kept for the terminating nul, and the builder never grows.
         /// </summary>
         private unsafe int AppendChars(char* ch, int count)
         {
             return Parser
                 .Encoding
                 .GetBytes(ch, count, (byte*) buffer + offset,
-                    bufferSize - offset);
+                    bufferSize - offset - 1);
         }
 
         [SuppressMessage("Microsoft.Usage", "CA1816: Call GC.SuppressFinalize")]
