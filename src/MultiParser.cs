@@ -70,7 +70,7 @@ namespace RALSANIX.ASTS.Client
         {
             MultiParser parser = new MultiParser(client, sources, filters, msg);
             // With AutoDetach set, the detached parser is returned instead of the new one.
-            return AutoDetach ? parser.Detach() : (Parser)parser;
+            return AutoDetach ? parser.Detach() : parser;
         }
 
         #endregion // Дополнительные методы обобщённого класса

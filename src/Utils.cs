@@ -52,10 +52,8 @@ namespace RALSANIX.ASTS.Client
             {
                 return null;
             }
-            byte* buf = (byte*)buffer;
-
             int length = GetNullTerminatedStringBytesCount(buffer, bufferSize);
-            return new string((sbyte*)buf, 0, length, Parser.Encoding);
+            return new string((sbyte*)buffer, 0, length, Parser.Encoding);
         }
 
         public static unsafe Span<T> Read<T>(IntPtr buffer, int count)
