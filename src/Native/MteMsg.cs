@@ -13,14 +13,14 @@ namespace RALSANIX.ASTS.Client.Native
 
         public static readonly MteMsg Empty = new MteMsg(IntPtr.Zero); 
 
-        unsafe private IntPtr DataPtr => msgPtr + Marshal.SizeOf<int>(); // length is the first 4 bytes
+        private IntPtr DataPtr => msgPtr + Marshal.SizeOf<int>(); // length is the first 4 bytes
 
         public bool IsNull => msgPtr == IntPtr.Zero;
 
         /// <summary>
         /// A null message reports zero length, so RawData and readers on it see no bytes.
         /// </summary>
-        public unsafe int Length => msgPtr == IntPtr.Zero ? 0 : Utils.Read<int>(msgPtr);
+        public int Length => msgPtr == IntPtr.Zero ? 0 : Utils.Read<int>(msgPtr);
 
         public byte[] RawData => Utils.ReadBytes(DataPtr, Length);
 
