@@ -12,20 +12,20 @@ namespace RALSANIX.ASTS.Client
 	internal sealed class LegacyBinderWrapper : IBinder2
 	{
 		private readonly IBinder legacyBinder;
-		private readonly LegacyTargetWrapper legacyTarget;
+		private readonly LegacyTargetWrapper targetWrapper;
 		
 		public LegacyBinderWrapper(IBinder legacyBinder)
 		{
 			this.legacyBinder  = legacyBinder;
-			this.legacyTarget  = new LegacyTargetWrapper();
+			this.targetWrapper = new LegacyTargetWrapper();
 		}
 		public ITarget2 Detect(Meta.Message source, string filter)
 		{
 			var legacyTarget = legacyBinder.Detect(source);
 			// The wrapper is updated even when no target is found; returning null then tells the
 			// caller the message has no receiver.
-			this.legacyTarget.UpdateTarget(legacyTarget, source, filter);
-			if(legacyTarget != null) return this.legacyTarget;
+			targetWrapper.UpdateTarget(legacyTarget, source, filter);
+			if(legacyTarget != null) return targetWrapper;
 				else                 return null;
 		}
 	}
