@@ -87,6 +87,7 @@ namespace RALSANIX.ASTS.Client.Tests
                 Assert.Equal("12345", text.ToString());
                 builder = text.GetBuilder(4);
                 Assert.Throws<ArgumentException>(() => builder.Append('0', 10));
+                Assert.Equal("", text.ToString());
             }
         }
 

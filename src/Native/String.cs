@@ -192,12 +192,12 @@ namespace RALSANIX.ASTS.Client.Native
 
             var ptr = (byte*) buffer + offset;
 
-            var bytes = AppendChars(&ch, 1);
-
-            if (bytes * count > bufferSize - offset - 1)
+            if (Parser.Encoding.GetByteCount(&ch, 1) * count > bufferSize - offset - 1)
             {
                 throw new ArgumentException("The builder has no room for " + count + " chars", nameof(count));
             }
+
+            var bytes = AppendChars(&ch, 1);
 
             var dest = ptr + bytes;
 
